@@ -158,9 +158,13 @@ namespace QuavaRix
 
             // A read error ends the loop early, but the dates gathered up to that point are still
             // returned.
-            sf.Dates = dates.OrderBy(d => d).ToList();
+            sf.Dates = dates.OrderBy(_DateKey).ToList();
             return sf;
         }
+
+        /// <summary>"dd.MM.yyyy" texts sort as dates through this key, not as text.</summary>
+        private static DateTime _DateKey(string date)
+            => DateTime.ParseExact(date, "dd.MM.yyyy", CultureInfo.InvariantCulture);
 
         // ── Парсинг CSV ───────────────────────────────────────────────────────
         private static List<CsvRow> _ParseFile(string path)
@@ -322,7 +326,7 @@ namespace QuavaRix
                 .GroupBy(f => f.DeviceKey)
                 .ToDictionary(g => g.Key,
                               g => g.SelectMany(f => f.Dates).Distinct()
-                                    .OrderBy(d => d).ToList());
+                                    .OrderBy(_DateKey).ToList());
 
             var dlg = new Window
             {
@@ -476,7 +480,7 @@ namespace QuavaRix
                 .Where(f => f.DeviceKey == deviceKey)
                 .SelectMany(f => f.Dates)
                 .Distinct()
-                .OrderBy(d => d)
+                .OrderBy(_DateKey)
                 .ToList();
 
             CbFilterDate.ItemsSource  = dates;
@@ -877,6 +881,57 @@ namespace QuavaRix
                 _UpdateSeriesPoints(from, to, ownerModel);
             };
             timer.Start();
+        }
+
+        /// <summary>The models that the current mode shows; the other mode's models are stale.</summary>
+        private IEnumerable<PlotModel> _ModelsInUse()
+            => (_isCombined ? new[] { _modelMain } : new[] { _modelHum, _modelTemp }).OfType<PlotModel>();
+
+        private void _SubscribeXAxisChanged()
+        {
+            // Detaching first keeps a second queued call from subscribing the same axis twice.
+            foreach (var axis in _ModelsInUse().SelectMany(m => m.Axes.OfType<DateTimeAxis>()))
+            {
+                axis.AxisChanged -= _OnXAxisChanged;
+                axis.AxisChanged += _OnXAxisChanged;
+            }
+        }
+
+        /// <summary>
+        /// Refills each series of the model (all models in use when null) with its own rows inside
+        /// [from, to], thinned to MaxChartPoints, so zooming in shows the full detail.
+        /// </summary>
+        private void _UpdateSeriesPoints(DateTime from, DateTime to, PlotModel? model)
+        {
+            foreach (var m in model != null ? new[] { model } : _ModelsInUse())
+            {
+                foreach (var series in m.Series.OfType<CsvLineSeries>())
+                {
+                    series.Points.Clear();
+                    var rows = series.Rows.Where(r => r.DateTime >= from && r.DateTime <= to).ToList();
+                    foreach (var r in _Decimate(rows, MaxChartPoints))
+                        series.Points.Add(new DataPoint(DateTimeAxis.ToDouble(r.DateTime),
+                            series.IsHum ? r.Humidity!.Value : r.Temperature!.Value));
+                }
+                m.InvalidatePlot(true);
+            }
+        }
+
+        private static void _RemoveThresholdAnnotations(PlotModel model)
+        {
+            foreach (var ann in model.Annotations.OfType<LineAnnotation>().Where(a => a is not CalibrationMarker).ToList())
+                model.Annotations.Remove(ann);
+        }
+
+        private void _ZoomToRecent(int hours)
+        {
+            if (_visibleRows.Count == 0) return;
+            DateTime to   = _visibleRows.Last().DateTime;
+            DateTime from = to.AddHours(-hours);
+            foreach (var m in _ModelsInUse())
+                foreach (var axis in m.Axes.OfType<DateTimeAxis>())
+                    axis.Zoom(DateTimeAxis.ToDouble(from), DateTimeAxis.ToDouble(to));
+            _UpdateSeriesPoints(from, to, null);
         }
 
         private void _BuildCombined(OxyColor gridClr, OxyColor textClr)
@@ -1463,7 +1518,7 @@ namespace QuavaRix
                 .Where(f => f.DeviceKey == deviceKey)
                 .SelectMany(f => f.Dates)
                 .Distinct()
-                .OrderBy(d => d)
+                .OrderBy(_DateKey)
                 .ToList();
             CbFilterDate.ItemsSource   = dates;
             CbFilterDate.SelectedIndex = dates.Any() ? 0 : -1;

@@ -1056,8 +1056,9 @@ namespace QuavaRix
                                 Thread.Sleep(1500);
                                 // _running is checked again because StopPolling may have run
                                 // during the pause. The reconnect reads _cfg.Port afresh, so a
-                                // port chosen in the header while polling is used here.
-                                if (_running) m.Connect(_cfg.Port, _cfg.BaudRate, _cfg.StopBits);
+                                // port chosen in the header while polling is used here. Connect
+                                // resets the register map to V2, so the version is detected again.
+                                if (_running && m.Connect(_cfg.Port, _cfg.BaudRate, _cfg.StopBits)) m.DetectVersion(sid);
                             }
                             catch { }
                         }

@@ -160,12 +160,13 @@ namespace QuavaRix
                     else if (line.StartsWith("| ") && !line.Contains("---") && current != null)
                     {
                         // A row "| 12:03 | ⚠ text |" splits into four parts (empty, time, action,
-                        // empty), so index 1 is the time and index 2 the action.
+                        // empty), so index 1 is the time. The action is everything up to the
+                        // closing '|', since a multi-alarm row joins its alarms with " | ".
                         var parts = line.Split('|');
                         if (parts.Length >= 4)
                         {
                             string time = parts[1].Trim();
-                            string action = parts[2].Trim();
+                            string action = string.Join("|", parts, 2, parts.Length - 3).Trim();
                             // Skips the table's own heading row and rows with an empty time cell.
                             if (time.Length > 0 && time != "Время")
                             {

@@ -431,6 +431,7 @@ namespace QuavaRix
             {
                 App.SwitchTheme(_settings.Theme);
                 UpdateThemeButton();
+                UpdateStatusBar();
                 foreach (var p in _panels)
                     p.RefreshTheme();
                 SaveSettings();

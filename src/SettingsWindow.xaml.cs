@@ -177,6 +177,7 @@ namespace QuavaRix
                     UpdateInterval          = _current.UpdateInterval,
                     NumDevices              = num,
                     Theme                   = _current.Theme,
+                    Language                = _current.Language,
                     CombineCharts           = _current.CombineCharts,
                     ChartAutoMode           = _current.ChartAutoMode,
                     WindowLeft              = _current.WindowLeft,
@@ -196,6 +197,8 @@ namespace QuavaRix
                 for (int i = 0; i < _deviceFields.Count; i++)
                 {
                     var f = _deviceFields[i];
+                    // The chart scales are edited on the panel card, not here, so they are kept.
+                    DeviceConfig old = _current.Devices.Count > i ? _current.Devices[i] : new DeviceConfig();
                     // "0" or a negative number gives 1 second, and unparsable text gives 60.
                     int saveInterval = int.TryParse(f.AutoSaveIntervalSec?.Text?.Trim() ?? "60", out var iv) ? Math.Max(1, iv) : 60;
                     // The comma is swapped for a point before the invariant parse, so both "-40,5"
@@ -213,11 +216,15 @@ namespace QuavaRix
                         SlaveId                   = int.TryParse(f.SlaveId.Text, out int sid) ? sid : 127,
                         AutoSavePath              = f.AutoSavePath?.Text?.Trim() ?? "",
                         AutoSaveIntervalSeconds   = saveInterval,
-                        AutoSaveEnabled           = _current.Devices.Count > i && _current.Devices[i].AutoSaveEnabled,
+                        AutoSaveEnabled           = old.AutoSaveEnabled,
                         HumYMin                   = humYMin,
                         HumYMax                   = humYMax,
                         TempYMin                  = tempYMin,
                         TempYMax                  = tempYMax,
+                        HumScaleMin               = old.HumScaleMin,
+                        HumScaleMax               = old.HumScaleMax,
+                        TempScaleMin              = old.TempScaleMin,
+                        TempScaleMax              = old.TempScaleMax,
                     });
                 }
                 // Pads with fresh devices when the count was raised in this session. Their tabs do

@@ -219,9 +219,9 @@ namespace QuavaRix
                 var thread = new Thread(() =>
                 {
                     var res = ModbusService.ProbePort(p, PritezoBaud, PritezoSlave);
-                    if (res.Found)
+                    if (res.found)
                         lock (App.PortLabels)
-                        { App.PortLabels[p] = $"{p}  PRITEZO  ({res.ModStatus})"; }
+                        { App.PortLabels[p] = $"{p}  PRITEZO  ({res.serial})"; }
 
                     if (Interlocked.Decrement(ref remaining) == 0)
                         Dispatcher.Invoke(() => _scanDone = true);

@@ -18,6 +18,33 @@ namespace QuavaRix
         /// <summary>true — сразу включить авто-запись, false — просто обновить имя файла</summary>
         public bool ResultEnabled { get; private set; } = false;
 
+        /// <param name="okButtonText">Текст кнопки подтверждения («✔  ОК» или «Далее → (i/n)»).</param>
+        public AutoSaveDialog(string currentPath, int intervalSeconds, bool enabled,
+                              string deviceName, string serialNumber, string okButtonText)
+        {
+            InitializeComponent();
+            _baseFileName = _BuildBaseFileName(deviceName, serialNumber);
+            string currentDir = string.IsNullOrWhiteSpace(currentPath) ? "" : Path.GetDirectoryName(currentPath) ?? "";
+            _defaultDir = currentDir.Length > 0
+                ? currentDir
+                : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+
+            // The suffix is what the current file name adds after a base name. The date part is
+            // skipped because the base name always carries today's date.
+            string currentName = string.IsNullOrWhiteSpace(currentPath) ? "" : Path.GetFileNameWithoutExtension(currentPath);
+            string fixedPart = _baseFileName.Substring(10);
+            TbSuffix.Text = currentName.Length >= 10 && currentName.IndexOf(fixedPart, 10, StringComparison.Ordinal) == 10
+                ? currentName.Substring(10 + fixedPart.Length)
+                : "";
+            TbBaseName.Text = _baseFileName;
+            TbDirectory.Text = currentDir;
+            TbInterval.Text = intervalSeconds.ToString();
+            TbHint.Text = enabled ? "Авто-запись сейчас включена." : "Авто-запись сейчас выключена.";
+            BtnOk.Content = okButtonText;
+            Loaded += OnLoaded;
+            _UpdatePreview();
+        }
+
         /// <summary>
         /// Builds the fixed part of the name, date-serial-name, for example yyyy-MM-dd-12_34-device
         /// for serial "12/34" and an empty name. The date is today's date at each call. The

@@ -18,10 +18,10 @@ namespace QuavaRix.Services
             Dictionary<int, string> dict = new Dictionary<int, string>();
             if (!File.Exists(filePath)) return dict;
 
-            // Пробуем Windows-1251 и UTF-8
-            Encoding[] encodings = { Encoding.GetEncoding(1251), Encoding.UTF8 };
-            // The first encoding whose parse yields at least one entry wins. UTF-8 is tried only
-            // when 1251 yields nothing or throws.
+            // Пробуем UTF-8 и Windows-1251
+            Encoding[] encodings = { new UTF8Encoding(false, true), Encoding.GetEncoding(1251) };
+            // The first encoding whose parse yields at least one entry wins. Strict UTF-8 throws on
+            // 1251 text, which is then read as 1251; 1251 first would garble every UTF-8 file.
             foreach (Encoding enc in encodings)
             {
                 try
