@@ -24,17 +24,19 @@ namespace QuavaRix
         {
             InitializeComponent();
             _baseFileName = _BuildBaseFileName(deviceName, serialNumber);
+            // .NET Framework's GetDirectoryName throws on an empty path.
             string currentDir = string.IsNullOrWhiteSpace(currentPath) ? "" : Path.GetDirectoryName(currentPath) ?? "";
             _defaultDir = currentDir.Length > 0
                 ? currentDir
                 : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
 
-            // The suffix is what the current file name adds after a base name. The date part is
-            // skipped because the base name always carries today's date.
-            string currentName = string.IsNullOrWhiteSpace(currentPath) ? "" : Path.GetFileNameWithoutExtension(currentPath);
-            string fixedPart = _baseFileName.Substring(10);
-            TbSuffix.Text = currentName.Length >= 10 && currentName.IndexOf(fixedPart, 10, StringComparison.Ordinal) == 10
-                ? currentName.Substring(10 + fixedPart.Length)
+            // The suffix is what the current file name adds after a base name. The 10-character
+            // date is skipped, because the base name always carries today's date.
+            string currentTail = Path.GetFileNameWithoutExtension(currentPath ?? "");
+            currentTail = currentTail.Length > 10 ? currentTail.Substring(10) : "";
+            string baseTail = _baseFileName.Substring(10);
+            TbSuffix.Text = currentTail.StartsWith(baseTail, StringComparison.Ordinal)
+                ? currentTail.Substring(baseTail.Length)
                 : "";
             TbBaseName.Text = _baseFileName;
             TbDirectory.Text = currentDir;

@@ -7,8 +7,6 @@ namespace QuavaRix.Models
     /// </summary>
     public class AppSettings
     {
-        public const int MaxDevices = 8;
-
         public int NMinutes { get; set; } = 30;
         public double UpdateInterval { get; set; } = 1.0;
         public int NumDevices { get; set; } = 1;
@@ -43,7 +41,7 @@ namespace QuavaRix.Models
         public void Normalize()
         {
             if (NumDevices < 1) NumDevices = 1;
-            if (NumDevices > MaxDevices) NumDevices = MaxDevices;
+            if (NumDevices > 8) NumDevices = 8;
             if (Devices.Count > NumDevices) Devices.RemoveRange(NumDevices, Devices.Count - NumDevices);
             while (Devices.Count < NumDevices)
                 Devices.Add(new DeviceConfig { Name = $"Влагомер {Devices.Count + 1}" });

@@ -55,13 +55,13 @@ namespace QuavaRix.Services
                     var ini = IniFile.Read(manifestFile);
                     string version = IniFile.Get(ini, "Program", "Version");
                     string url = IniFile.Get(ini, "Program", "Url");
-                    bool valid = System.Version.TryParse(version, out Version newVersion) && url.Length > 0;
+                    bool valid = Version.TryParse(version, out Version newVersion) && url.Length > 0;
                     var info = new UpdateInfo
                     {
                         Version = version,
                         Url = url,
                         IsManifestInvalid = !valid,
-                        IsProgramUpdateAvailable = valid && newVersion > System.Version.Parse(CurrentVersion)
+                        IsProgramUpdateAvailable = valid && newVersion > Version.Parse(CurrentVersion)
                     };
                     await _UpdateTabDescrAsync(http, IniFile.Get(ini, "TabDescr", "Url"));
                     Latest = info;
