@@ -908,8 +908,12 @@ namespace QuavaRix
                 foreach (var series in m.Series.OfType<CsvLineSeries>())
                 {
                     series.Points.Clear();
-                    var rows = series.Rows.Where(r => r.DateTime >= from && r.DateTime <= to).ToList();
-                    foreach (var r in _Decimate(rows, MaxChartPoints))
+                    var rows = _Decimate(series.Rows.Where(r => r.DateTime >= from && r.DateTime <= to).ToList(), MaxChartPoints);
+                    // The series' first and last rows always stay, so the data extent that a
+                    // double-click reset returns to is the whole record, not the zoomed window.
+                    if (rows.FirstOrDefault() != series.Rows.First()) rows.Insert(0, series.Rows.First());
+                    if (rows.Last() != series.Rows.Last()) rows.Add(series.Rows.Last());
+                    foreach (var r in rows)
                         series.Points.Add(new DataPoint(DateTimeAxis.ToDouble(r.DateTime),
                             series.IsHum ? r.Humidity!.Value : r.Temperature!.Value));
                 }

@@ -830,6 +830,7 @@ namespace QuavaRix
             var pulse = new System.Windows.Media.Animation.DoubleAnimation(0.15, 1.0,
                 new Duration(TimeSpan.FromMilliseconds(500)))
             { AutoReverse = true, RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever };
+            TbDot.Foreground = (Brush)Application.Current.Resources["GreenBrush"];
             TbDot.BeginAnimation(UIElement.OpacityProperty, pulse);
 
             _pollThread = new Thread(_PollLoop) { IsBackground = true, Name = "Poll-" + _cfg.Name };
@@ -1805,7 +1806,8 @@ namespace QuavaRix
             }
             else if (e.Key == System.Windows.Input.Key.Escape)
             {
-                // Отмена: восстановить label без изменений
+                // Отмена: восстановить label без изменений (LostFocus → _CommitRename тогда ничего не меняет)
+                TbDeviceNameEdit.Text = _cfg.Name;
                 TbDeviceNameEdit.Visibility = Visibility.Collapsed;
                 TbDeviceName.Visibility = Visibility.Visible;
             }
@@ -1863,6 +1865,8 @@ namespace QuavaRix
                     VerticalAlignment = VerticalAlignment.Top;
                     break;
             }
+            // Строка графика держит 180 px только пока график виден
+            ChartRow.MinHeight = _viewMode == 1 ? 0 : 180;
         }
 
         // ================================================================

@@ -700,12 +700,13 @@ namespace QuavaRix
             TbTitle.Text   = LocalizationService.Translate(step.Title);
             TbDesc.Text    = LocalizationService.TranslateMultiline(step.Desc);
             BtnBack.IsEnabled = _idx > 0;
+            LocalizationService.Localize(this);
             // The last step always shows the finish label and ignores NextLabel. Earlier steps
-            // fall back to the default label when NextLabel is null.
+            // fall back to the default label when NextLabel is null. Set after Localize, which
+            // would otherwise write the XAML's recorded "Далее →" over it.
             BtnNext.Content   = _idx < total - 1
                 ? LocalizationService.Translate(step.NextLabel ?? "Далее →")
                 : LocalizationService.Translate("Завершить ✓");
-            LocalizationService.Localize(this);
 
             // Точки-пузырьки
             ProgressPanel.Children.Clear();
