@@ -211,7 +211,8 @@ namespace QuavaRix
                             Freq        = fi  < 0 || fi  >= p.Length ? null : _Dbl(p[fi]),
                             Calibration = calib,
                             DeviceName  = deviceName,
-                            SerialNumber = serial
+                            SerialNumber = serial,
+                            FileName    = Path.GetFileName(path)
                         });
                 }
             }
@@ -1572,11 +1573,12 @@ namespace QuavaRix
         {
             public DateTime DateTime;
             public double?  Humidity, Temperature, K, Freq;
-            public string?  Calibration, DeviceName, SerialNumber;
+            public string?  Calibration, DeviceName, SerialNumber, FileName;
 
-            // Ключ устройства для группировки / маркеров
+            // Ключ устройства для группировки / маркеров. Without name and serial it falls back to
+            // the file name, as ScannedFile's key does, so a folder's scan key finds its rows.
             public string DeviceKey => AutoRecordExplorerWindow.BuildDeviceKey(
-                DeviceName, SerialNumber, "Неизвестный");
+                DeviceName, SerialNumber, FileName ?? "Неизвестный");
         }
 
         /// <summary>Лёгкая запись панели сравнения: устройство + дата + данные + цвета серий.</summary>

@@ -478,16 +478,17 @@ namespace QuavaRix
                 ? OxyPlot.OxyColor.FromArgb(rc.A, rc.R, rc.G, rc.B)
                 : OxyPlot.OxyColor.FromRgb(239, 83, 80);
 
-            void Upd(OxyPlot.Axes.Axis a) { if (a == null) return; a.TextColor = textColor; a.TitleColor = textColor; a.TicklineColor = gridColor; a.MajorGridlineColor = gridColor; }
+            // Each axis takes its own text colour: the Y axes keep their series' colours.
+            void Upd(OxyPlot.Axes.Axis a, OxyPlot.OxyColor color) { if (a == null) return; a.TextColor = color; a.TitleColor = color; a.TicklineColor = gridColor; a.MajorGridlineColor = gridColor; }
 
             if (_humSeries != null) { _humSeries.Color = humColor; _humSeries.MarkerStroke = humColor; }
             if (_tempSeries != null) { _tempSeries.Color = tempColor; _tempSeries.MarkerStroke = tempColor; }
             if (_humSeriesSep != null) { _humSeriesSep.Color = humColor; _humSeriesSep.MarkerStroke = humColor; }
             if (_tempSeriesSep != null) { _tempSeriesSep.Color = tempColor; _tempSeriesSep.MarkerStroke = tempColor; }
 
-            Upd(_xAxis); Upd(_yAxis); Upd(_yAxisRight);
-            Upd(_xAxisHum); Upd(_xAxisTemp);
-            Upd(_yAxisHum); Upd(_yAxisTemp);
+            Upd(_xAxis, textColor); Upd(_yAxis, humColor); Upd(_yAxisRight, tempColor);
+            Upd(_xAxisHum, textColor); Upd(_xAxisTemp, textColor);
+            Upd(_yAxisHum, humColor); Upd(_yAxisTemp, tempColor);
 
             _plotModel?.InvalidatePlot(false);
             _plotModelHum?.InvalidatePlot(false);
@@ -928,7 +929,9 @@ namespace QuavaRix
             DateTime prevHistoryTime = DateTime.MinValue;
             string autoSavePath = null;
 
-            while (_running)
+            // A stop and a quick restart (or a restart whose 3 s join timed out) leave this thread
+            // behind a new one: it ends once _pollThread names another thread, so only one polls.
+            while (_running && _pollThread == Thread.CurrentThread)
             {
                 // Панель уничтожена — только ждём остановки опроса
                 if (!_alive) { Thread.Sleep(1000); continue; }
@@ -1577,7 +1580,21 @@ namespace QuavaRix
                     ));
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // A file that cannot be written (locked by another program, no rights) turns
+                // auto-save off as a folder that cannot be created does, so rows are not lost
+                // unnoticed on every poll.
+                _UiInvoke(() =>
+                {
+                    MessageBox.Show(
+                        $"Не удалось записать файл авто-записи:\n{path}\n\n{ex.Message}\n\nАвто-запись отключена.",
+                        "Авто-запись", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    _cfg.AutoSaveEnabled = false;
+                    _saveSettings?.Invoke();
+                    _UpdateAutoSaveBtn();
+                });
+            }
         }
 
         /// <summary>

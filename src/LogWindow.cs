@@ -46,9 +46,9 @@ namespace QuavaRix
 
             // Авто-обновление каждые 5 сек
             _refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
-            // Every five seconds the file is re-read in full, recoloured, refiltered and scrolled
-            // back to the top.
-            _refreshTimer.Tick += (s, e) => _Reload();
+            // Every five seconds the file is re-read in full, recoloured and refiltered. The view
+            // keeps its scroll position, so older entries being read stay in view.
+            _refreshTimer.Tick += (s, e) => _Reload(scrollToTop: false);
             _refreshTimer.Start();
 
             // Stops the periodic file reads once the window is gone.
@@ -56,7 +56,7 @@ namespace QuavaRix
         }
 
         // ─── Загрузка и парсинг ───
-        private void _Reload()
+        private void _Reload(bool scrollToTop = true)
         {
             string path = EventLogger.GetFilePath(_serialNumber);
             _allEntries = _ParseLogFile(path);
@@ -64,7 +64,7 @@ namespace QuavaRix
             foreach (var e in _allEntries)
                 if (!e.IsHeader) e.ActionBrush = _BrushForCategory(e.Category);
             _ApplyFilter();
-            ScrollLog.ScrollToTop();
+            if (scrollToTop) ScrollLog.ScrollToTop();
         }
 
         private Brush _BrushForCategory(string cat)

@@ -210,7 +210,8 @@ namespace QuavaRix
                     result.Devices.Add(new DeviceConfig
                     {
                         Name                      = f.Name.Text.Trim(),
-                        Port                      = f.Port.SelectedItem as string ?? string.Empty,
+                        // A stored port that is not present now has no item to select, and is kept.
+                        Port                      = f.Port.SelectedItem as string ?? old.Port ?? string.Empty,
                         BaudRate                  = int.TryParse(f.BaudRate.SelectedItem as string ?? "19200", out int baud) ? baud : 19200,
                         StopBits                  = int.TryParse(f.StopBits.SelectedItem as string ?? "1", out int sb) ? sb : 1,
                         SlaveId                   = int.TryParse(f.SlaveId.Text, out int sid) ? sid : 127,

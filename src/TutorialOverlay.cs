@@ -471,7 +471,8 @@ namespace QuavaRix
                     "  Ctrl+T    — Переключить тему\n\n" +
                     "Формат: F1..F12, Ctrl+X, Alt+X и их комбинации.\n" +
                     "Оставьте поле пустым чтобы отключить.",
-                    () => sw.TutHkStartAll),
+                    // «Назад» с вкладки прибора возвращает сюда: общая вкладка выбирается снова.
+                    () => { sw.TabMain.SelectedIndex = 0; return sw.TutHkStartAll; }),
 
                 S("Вкладка прибора — имя и подключение",
                     "Каждый прибор имеет свою вкладку с настройками.\n\n" +
@@ -800,9 +801,10 @@ namespace QuavaRix
 
             // The hole is the target grown by Pad on every side, then clamped to the canvas.
             // Example: target at (5, 100), size 80×30, gives sx = 0, sy = 90, tw = 100, th = 50.
-            // The left padding is lost, but the width still adds both pads.
-            double sx = Math.Max(0, tl.X - Pad);
-            double sy = Math.Max(0, tl.Y - Pad);
+            // The left padding is lost, but the width still adds both pads. A target below or right
+            // of the canvas gives a zero-sized hole at its edge, never a negative size.
+            double sx = Math.Min(cw, Math.Max(0, tl.X - Pad));
+            double sy = Math.Min(ch, Math.Max(0, tl.Y - Pad));
             tw = Math.Min(tw + Pad * 2, cw - sx);
             th = Math.Min(th + Pad * 2, ch - sy);
 

@@ -88,6 +88,21 @@ namespace QuavaRix
             return Path.Combine(dir, fileName);
         }
 
+        /// <summary>
+        /// Path.Combine throws on a folder with characters invalid in a path. OK and Disable then
+        /// get null after a warning, and the dialog stays open.
+        /// </summary>
+        private string _GetFullPathOrWarn()
+        {
+            try { return _GetFullPath(); }
+            catch (ArgumentException)
+            {
+                MessageBox.Show("Папка содержит недопустимые символы.", "Авто-запись",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+                return null;
+            }
+        }
+
         private void _UpdatePreview()
         {
             // The folder text is not sanitised, and Path.Combine can throw on invalid path
@@ -140,7 +155,10 @@ namespace QuavaRix
                 return;
             }
 
-            ResultFilePath          = _GetFullPath();
+            string path = _GetFullPathOrWarn();
+            if (path == null) return;
+
+            ResultFilePath          = path;
             ResultIntervalSeconds   = sec;
             ResultEnabled           = true;
             DialogResult = true;
@@ -149,7 +167,9 @@ namespace QuavaRix
 
         private void BtnDisable_Click(object sender, RoutedEventArgs e)
         {
-            ResultFilePath        = _GetFullPath();
+            string path = _GetFullPathOrWarn();
+            if (path == null) return;
+            ResultFilePath        = path;
             // A missing or bad interval falls back to 60 without a warning, and values below 1
             // become 1. The path is still returned so the caller can update the file name.
             ResultIntervalSeconds = int.TryParse(TbInterval.Text.Trim(), out int sec) ? Math.Max(1, sec) : 60;

@@ -201,7 +201,7 @@ namespace QuavaRix.Services
             if (!Watched.GetOrCreateValue(owner).Add(propertyName)) return;
             DependencyPropertyDescriptor descriptor = DependencyPropertyDescriptor.FromProperty(property, owner.GetType());
             if (descriptor == null) return;
-            descriptor.AddValueChanged(owner, delegate
+            EventHandler handler = delegate
             {
                 if (_updating > 0) return;
                 string current = getter();
@@ -211,7 +211,20 @@ namespace QuavaRix.Services
                 if (string.IsNullOrWhiteSpace(current) || !ShouldLocalize(current)) return;
                 Originals.GetOrCreateValue(owner)[propertyName] = current;
                 Set(owner, propertyName, current, setter);
-            });
+            };
+            // The descriptor holds the element strongly, so the handler is attached only while the
+            // element is loaded: the controls of a closed window or a replaced panel can then be
+            // collected. Each load catches up on a value set while unloaded. Every element that
+            // Localize watches is a FrameworkElement.
+            FrameworkElement element = (FrameworkElement)owner;
+            element.Loaded += delegate
+            {
+                descriptor.RemoveValueChanged(owner, handler);
+                descriptor.AddValueChanged(owner, handler);
+                handler(owner, EventArgs.Empty);
+            };
+            element.Unloaded += delegate { descriptor.RemoveValueChanged(owner, handler); };
+            if (element.IsLoaded) descriptor.AddValueChanged(owner, handler);
         }
     }
 }
