@@ -1105,7 +1105,7 @@ namespace QuavaRix
 
         // ─ Децимация точек для производительности графика ────────────────────
         // Если строк > max, берём равномерную выборку по индексу.
-        private static List<CsvRow> _Decimate(List<CsvRow> rows, int max = 4_000)
+        private static List<CsvRow> _Decimate(List<CsvRow> rows, int max = MaxChartPoints)
         {
             // When no thinning is needed the same list instance comes back, not a copy.
             if (rows.Count <= max) return rows;
