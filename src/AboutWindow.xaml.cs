@@ -44,7 +44,7 @@ namespace QuavaRix
                     "URL:https://vendor.example/\r\n" +
                     "EMAIL:info@vendor.example\r\n" +
                     "END:VCARD";
-                ImgQr.Source = QuavaRix.Services.QrHelper.Generate(vcard, 0, 0, 0, 6);
+                ImgQr.Source = QrHelper.Generate(vcard, 0, 0, 0, 6);
             }
             catch { }
         }

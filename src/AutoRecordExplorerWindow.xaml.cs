@@ -855,7 +855,7 @@ namespace QuavaRix
 
             // Определяем, к какой модели принадлежит эта ось
             PlotModel? ownerModel = (new[] { _modelMain, _modelHum, _modelTemp })
-                .FirstOrDefault(m => m?.Axes.Contains(ax as OxyPlot.Axes.Axis) == true);
+                .FirstOrDefault(m => m?.Axes.Contains(ax) == true);
             if (ownerModel == null) return;
 
             // Сбрасываем предыдущий таймер для этой модели

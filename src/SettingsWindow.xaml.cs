@@ -22,7 +22,7 @@ namespace QuavaRix
         /// Only read here. Saving builds a separate AppSettings, so closing without saving leaves
         /// the caller's object untouched.
         /// </summary>
-        private readonly QuavaRix.Models.AppSettings _current;
+        private readonly AppSettings _current;
 
         private ComboBox _cbNumDevices;
         private TextBox  _tbHkStartAll, _tbHkStopAll, _tbHkSettings, _tbHkExplorer, _tbHkTutorial, _tbHkTheme;

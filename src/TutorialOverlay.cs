@@ -90,7 +90,7 @@ namespace QuavaRix
         }
 
         /// <summary>Запускает обучение по окну настроек.</summary>
-        public void LaunchForSettings(QuavaRix.SettingsWindow sw, bool isDark,
+        public void LaunchForSettings(SettingsWindow sw, bool isDark,
                                       Action onComplete = null)
         {
             _steps      = BuildSettingsSteps(sw);
@@ -106,7 +106,7 @@ namespace QuavaRix
         }
 
         /// <summary>Запускает обучение по окну Исследователя авто-записи.</summary>
-        public void LaunchForExplorer(QuavaRix.AutoRecordExplorerWindow ew, bool isDark,
+        public void LaunchForExplorer(AutoRecordExplorerWindow ew, bool isDark,
                                       Action onComplete = null)
         {
             _steps      = BuildExplorerSteps(ew);
