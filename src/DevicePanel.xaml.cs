@@ -500,11 +500,11 @@ namespace QuavaRix
         {
             _UpdatePortInfo(_firmwareVersion);
 
-            string humanTitle = LocalizationService.Translate("Влажность, %");
+            string humTitle = LocalizationService.Translate("Влажность, %");
             string tempTitle = LocalizationService.Translate("Температура, °C");
-            if (_yAxis != null) _yAxis.Title = humanTitle;
+            if (_yAxis != null) _yAxis.Title = humTitle;
             if (_yAxisRight != null) _yAxisRight.Title = tempTitle;
-            if (_yAxisHum != null) _yAxisHum.Title = humanTitle;
+            if (_yAxisHum != null) _yAxisHum.Title = humTitle;
             if (_yAxisTemp != null) _yAxisTemp.Title = tempTitle;
 
             _plotModel?.InvalidatePlot(false);

@@ -247,7 +247,7 @@ namespace QuavaRix
 
         /// <param name="savedHistories">Снимок измерений, сделанный SaveHistories()
         /// ДО смены компоновки (закрытие настроек / перестановка панелей). После
-        /// BuildPanels() панели НОВЫЕ, и собирать из них было бы нечего. Ключ —
+        /// RebuildPanels() панели НОВЫЕ, и собирать из них было бы нечего. Ключ —
         /// физический индекс прибора.</param>
         private void RebuildPanels(Dictionary<int, DevicePanel.MeasurePoint[]> savedHistories = null)
         {

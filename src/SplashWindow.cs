@@ -167,11 +167,11 @@ namespace QuavaRix
             double waveSpeed = 2 * Math.PI / LapDuration;
             for (int i = 0; i < ParticleCount; i++)
             {
-                double evenT = (double)i / ParticleCount * 2 * Math.PI;
+                double angle = (double)i / ParticleCount * 2 * Math.PI;
                 // s > 0 for the dots within half a lap behind the wave front, so about 30 of 60
                 // are lit. At s = 1 a dot scales to 3.5 at full opacity; the rest stay at scale 1
                 // and opacity 0.35.
-                double s = Math.Sin(t * waveSpeed - evenT);
+                double s = Math.Sin(t * waveSpeed - angle);
 
                 if (s > 0)
                 {
@@ -196,9 +196,9 @@ namespace QuavaRix
                 // on screen briefly.
                 _openCalled = true;
                 _animTimer.Stop();
-                var t2 = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
-                t2.Tick += (s, ev) => { t2.Stop(); _OpenMain(); };
-                t2.Start();
+                var openDelay = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
+                openDelay.Tick += (s, ev) => { openDelay.Stop(); _OpenMain(); };
+                openDelay.Start();
             }
         }
 

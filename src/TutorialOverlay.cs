@@ -857,20 +857,19 @@ namespace QuavaRix
         private void PlaceCard(double tx, double ty, double tw, double th,
                                 double cw, double ch)
         {
-            // The same measuring rule as CenterCard applies here. cw2 and ch2 are the card's size,
-            // not the canvas size.
+            // The same measuring rule as CenterCard applies here.
             InfoCard.Measure(new System.Windows.Size(InfoCard.Width, double.PositiveInfinity));
-            double cw2 = InfoCard.Width;
-            double ch2 = InfoCard.DesiredSize.Height > 0 ? InfoCard.DesiredSize.Height : 240;
+            double cardW = InfoCard.Width;
+            double cardH = InfoCard.DesiredSize.Height > 0 ? InfoCard.DesiredSize.Height : 240;
 
-            double x = tx + tw / 2 - cw2 / 2;
+            double x = tx + tw / 2 - cardW / 2;
             double y = ty + th + Gap;
 
             // The card goes below the target by default and flips above it when it would cross the
             // bottom margin. Example: ch = 800, card height 300, ty = 600, th = 100 gives y = 716.
             // That fails because 1016 > 784, so y = 600 − 300 − 16 = 284.
-            if (y + ch2 > ch - Gap)   // не влезает снизу
-                y = ty - ch2 - Gap;
+            if (y + cardH > ch - Gap)   // не влезает снизу
+                y = ty - cardH - Gap;
             // If the card fits neither below nor above, it is pinned Gap from the top and may
             // cover the target.
             if (y < Gap)
@@ -878,7 +877,7 @@ namespace QuavaRix
 
             // This centres the card on the target, then clamps it Gap from both sides. With cw =
             // 1000 and a 460 wide card, x stays within 16..524.
-            x = Math.Max(Gap, Math.Min(cw - cw2 - Gap, x));
+            x = Math.Max(Gap, Math.Min(cw - cardW - Gap, x));
 
             Canvas.SetLeft(InfoCard, Math.Round(x));
             Canvas.SetTop (InfoCard, Math.Round(y));
